@@ -88,6 +88,11 @@ namespace MelteRel.Net
         /// A relative path, resolved against the current working directory.
         /// </summary>
         const string DefaultConfigFile = "DownloadTasks.xml";
+        /// <summary>
+        /// Taken by TaskStateChanged and SaveToXmlFile, so that download threads ending together
+        /// change the queue and save the list one after another.
+        /// </summary>
+        static readonly object mLock = new object();
         bool mIsDirty = false;
 
         DownloadTaskCollection mAllDownloadTasks = new DownloadTaskCollection();
@@ -142,6 +147,7 @@ namespace MelteRel.Net
         }
         private void TaskStateChanged(DownloadStateChangedEventArgs e)
         {
+            lock (mLock)
             switch (e.State)
             {
                 case DownloadTaskState.DownloadFinished:
@@ -169,6 +175,7 @@ namespace MelteRel.Net
                 task.Stop();
 
             mAllDownloadTasks.Remove(task);
+            mRunningTasks.Remove(task);
             mIsDirty = true;
             // Fills a slot that a stopped task may have freed.
             this.CheckRunTask();           
@@ -208,7 +215,9 @@ namespace MelteRel.Net
         public void StopAll()
         {
             DownloadTask task = null;
-            for (int i = 0; i < mRunningTasks.Count; i++)
+            // Walks from the end: each Stop takes the task out of the queue, and the waiting tasks
+            // are stopped before a running one frees a slot, so CheckRunTask starts none of them.
+            for (int i = mRunningTasks.Count - 1; i >= 0; i--)
             {
                 task = mRunningTasks[i];
                 if (task != null)
@@ -295,6 +304,9 @@ namespace MelteRel.Net
             // previous list file intact. The copy then overwrites it.
             string tempFile = "~temp.xml";
 
+            // Saves come from the download threads too; one at a time, so they never share the
+            // temporary file.
+            lock (mLock)
             try
             {
                 XmlDocument doc = new XmlDocument();

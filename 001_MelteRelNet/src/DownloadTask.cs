@@ -132,6 +132,8 @@ namespace MelteRel.Net
 
         public void Start()
         {
+            // Counts as running from here on, before the worker thread raises FileDownloadStart.
+            SetState(DownloadTaskState.Downloading);
             if (mFileDownloader != null)
                 mFileDownloader.StartDownload();
         }

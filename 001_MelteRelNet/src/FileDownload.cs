@@ -199,7 +199,9 @@ namespace MelteRel.Net
     /// </summary>
     public void StopDownload()
     {
-      CatulateUsedSeconds();
+      // Before the first part has started, the clock has not been set and no time has passed.
+      if (mStarted)
+        CatulateUsedSeconds();
       // While the size probe is running there are no parts to stop yet, so the probe request
       // itself is aborted.
       if (mInitialing)
@@ -430,6 +432,7 @@ namespace MelteRel.Net
         part.PartDownloadFinished += new EventHandler(PartDownloadFinished);
         part.PartDataReceived += new DownloadDataReceivedEventHandler(PartDataReceived);
         part.PartDownloadStopped += new EventHandler(PartDownloadStopped);
+        part.PartErrorOccured += new ErrorOccuredEventHander(PartErrorOccured);
 
         part.AsyncDownload();
       }
@@ -518,6 +521,16 @@ namespace MelteRel.Net
       mStarted = false;
       OnFileDownloadStop();
       GC.Collect();
+    }
+
+    /// <summary>
+    /// A part whose retries ran out fails the whole download.
+    /// </summary>
+    /// <param name="e"></param>
+    private void PartErrorOccured(ErrorOccuredEventArgs e)
+    {
+      mStarted = false;
+      OnFileDownloadErrorOccured();
     }
 
     /// <summary>

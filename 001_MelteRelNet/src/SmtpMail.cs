@@ -52,6 +52,18 @@ namespace MelteRel.Net
             mClient.SendCompleted += new SendCompletedEventHandler(DefaultSmtpClient_SendCompleted);
         }
         
+        /// <summary>
+        /// Sends through the given mail server instead of the default one.
+        /// </summary>
+        /// <param name="host">Host name or address of the SMTP server.</param>
+        /// <param name="port">Port of the SMTP server.</param>
+        public SmtpMail(string host, int port)
+            : this()
+        {
+            mClient.Host = host;
+            mClient.Port = port;
+        }
+        
         public bool SendSuccessed 
         {
             get { return mSendSuccess; }
@@ -147,7 +159,15 @@ namespace MelteRel.Net
                 // is kept.
                 if (!IsSending)
                 {
-                    mClient.SendAsyncCancel();
+                    // Mono throws here when no asynchronous send is running; the .NET Framework
+                    // returns quietly, and so does this.
+                    try
+                    {
+                        mClient.SendAsyncCancel();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
                     mClient = null;
                 }
             }
