@@ -39,8 +39,7 @@ namespace MelteRel.Tests
         {
             byte[] data = TestHttpServer.RandomBytes(256 * 1024);
             string url = mServer.Add("data.bin", data);
-            mServer.ChunkSize = 1024;
-            mServer.ChunkDelay = 10;
+            mServer.SendSlowly();
             mManager.AddNewTask(new DownloadInfo(url, Folder, "", 4, ""));
             DownloadTask task = mManager.Tasks[0];
             WaitFor(() => task.FileDownloader.BytesDownloaded > 0);
@@ -70,8 +69,7 @@ namespace MelteRel.Tests
         public void QueueLimitHoldsForTasksAddedTogether()
         {
             DownloadOption.Options.MaxRunTaskCount = 1;
-            mServer.ChunkSize = 1024;
-            mServer.ChunkDelay = 10;
+            mServer.SendSlowly();
             AddTasks(4, 64 * 1024);
 
             Assert.Equal(1, CountIn(DownloadTaskState.Downloading));
@@ -103,8 +101,7 @@ namespace MelteRel.Tests
         public void StopAllStopsRunningAndWaitingTasks()
         {
             DownloadOption.Options.MaxRunTaskCount = 2;
-            mServer.ChunkSize = 1024;
-            mServer.ChunkDelay = 10;
+            mServer.SendSlowly();
             AddTasks(4, 128 * 1024);
             WaitFor(() => mManager.Tasks.Count(task => task.FileDownloader.BytesDownloaded > 0) >= 2);
 

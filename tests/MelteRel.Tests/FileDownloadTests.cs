@@ -67,8 +67,7 @@ namespace MelteRel.Tests
         {
             byte[] data = TestHttpServer.RandomBytes(256 * 1024);
             string url = mServer.Add("data.bin", data);
-            mServer.ChunkSize = 1024;
-            mServer.ChunkDelay = 10;
+            mServer.SendSlowly();
             DownloadManager manager = new DownloadManager();
             manager.AddNewTask(new DownloadInfo(url, Folder, "", 4, ""));
             DownloadTask task = manager.Tasks[0];

@@ -43,6 +43,15 @@ namespace MelteRel.Tests
             new Thread(Listen) { IsBackground = true }.Start();
         }
 
+        /// <summary>
+        /// Sends 1 KB every 10 ms or so, so that downloads are still running when a test looks.
+        /// </summary>
+        public void SendSlowly()
+        {
+            ChunkSize = 1024;
+            ChunkDelay = 10;
+        }
+
         public static int FreePort()
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
