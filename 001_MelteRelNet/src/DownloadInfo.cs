@@ -16,6 +16,7 @@ namespace MelteRel.Net
         string mRenameName = string.Empty;
         string mLocalPath = string.Empty;
         string mNote = string.Empty;
+        readonly object mLock = new object();
         /// <summary>
         /// Number of parts used when the caller gives none.
         /// </summary>
@@ -59,8 +60,10 @@ namespace MelteRel.Net
         {
             get 
             {
-                // The name is worked out once and cached. Later changes to LocalPath or RenameName
-                // do not change a name that is already cached.
+                // The name is worked out once, under a lock so that parts asking together get the
+                // same name, and cached. Later changes to LocalPath or RenameName do not change a
+                // name that is already cached.
+                lock (mLock)
                 if (string.IsNullOrEmpty(mLocalFileName))
                 {
                     if (!string.IsNullOrEmpty(mRenameName))
