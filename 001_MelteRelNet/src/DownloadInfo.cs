@@ -168,10 +168,9 @@ namespace MelteRel.Net
                 mRenameName = node.Attributes["Rename"].Value;
             if (node.Attributes["ChunkCount"] != null)
                 mChunkCount = int.Parse(node.Attributes["ChunkCount"].Value);
-            // Sets the field directly, so the default file name is not worked out again from the
-            // loaded URI.
+            // Goes through the property, so the default file name is worked out from the loaded URI.
             if (node.Attributes["Uri"] != null)
-                mUri = new Uri(node.Attributes["Uri"].Value);
+                this.Uri = new Uri(node.Attributes["Uri"].Value);
             if (node.Attributes["Note"] != null)
                 mNote = node.Attributes["Note"].Value;
 

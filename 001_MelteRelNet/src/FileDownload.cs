@@ -221,9 +221,9 @@ namespace MelteRel.Net
     /// </summary>
     public void StartDownload()
     {
-      // A new worker is created on each call, so IsBusy is always false here and every call starts
-      // another run.
-      mBackDownloader = AsyncDownload();
+      // One worker serves every call, so a call while it is still busy starts no second run.
+      if (mBackDownloader == null)
+        mBackDownloader = AsyncDownload();
       if (!mBackDownloader.IsBusy)
         mBackDownloader.RunWorkerAsync();
     }
@@ -353,9 +353,9 @@ namespace MelteRel.Net
         {
           AddConnectionMessage(MessageType.Error, ex.Message);
           ReTryDownload();
-          // The error event is raised only once the retry budget reaches zero; earlier timeouts
-          // only schedule a retry.
-          if (mMaxReTryCount == 0)
+          // The error event is raised only once the retry budget reaches zero, or starts at zero or
+          // below; earlier timeouts only schedule a retry.
+          if (mMaxReTryCount <= 0)
             OnFileDownloadErrorOccured();
         }
         else if (ex.Status == WebExceptionStatus.RequestCanceled)
@@ -425,9 +425,15 @@ namespace MelteRel.Net
 
       foreach (FilePart part in mParts)
       {
-        // Finished parts get no handlers and are not restarted.
+        // Finished parts get no handlers and are not restarted. A part started before has its
+        // handlers already, so they are taken off first and each event is handled once.
         if (part.Finished)
           continue;
+        part.PartDownloadStart -= new EventHandler(PartDownloadStarted);
+        part.PartDownloadFinished -= new EventHandler(PartDownloadFinished);
+        part.PartDataReceived -= new DownloadDataReceivedEventHandler(PartDataReceived);
+        part.PartDownloadStopped -= new EventHandler(PartDownloadStopped);
+        part.PartErrorOccured -= new ErrorOccuredEventHander(PartErrorOccured);
         part.PartDownloadStart += new EventHandler(PartDownloadStarted);
         part.PartDownloadFinished += new EventHandler(PartDownloadFinished);
         part.PartDataReceived += new DownloadDataReceivedEventHandler(PartDataReceived);
@@ -444,18 +450,24 @@ namespace MelteRel.Net
     /// <param name="e"></param>
     private void PartDataReceived(DataReceivedEventArgs e)
     {
-      // Recomputed from every part each time rather than adding the event's byte count.
-      mBytesDownloaded = 0;
-      foreach (FilePart part in mParts)
+      // Recomputed from every part each time rather than adding the event's byte count. Parts
+      // report on their own threads, so one at a time sums the bytes and moves the clock, and
+      // the total is set only once it is whole.
+      lock (mParts)
       {
-        mBytesDownloaded += part.BytesDownloaded;
+        long bytesDownloaded = 0;
+        foreach (FilePart part in mParts)
+        {
+          bytesDownloaded += part.BytesDownloaded;
+        }
+        mBytesDownloaded = bytesDownloaded;
+
+        CatulateUsedSeconds();
+        CaculateSpeed();
+
+        if (mFileSize != 0)
+          mPercent = (float)mBytesDownloaded / (float)mFileSize;
       }
-
-      CatulateUsedSeconds();
-      CaculateSpeed();
-
-      if (mFileSize != 0)
-        mPercent = (float)mBytesDownloaded / (float)mFileSize;
     }
 
     /// <summary>

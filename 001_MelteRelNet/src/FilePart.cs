@@ -37,6 +37,10 @@ namespace MelteRel.Net
         DownloadInfo mDownloadInfo;
         DateTime mStartTime;
         /// <summary>
+        /// 本次下载开始时已下载的字节数.
+        /// </summary>
+        long mStartBytes = 0;
+        /// <summary>
         /// 记录下载过程的总秒数.
         /// </summary>
         double mTotalSeconds = 0;
@@ -206,11 +210,11 @@ namespace MelteRel.Net
         private void ProtocolErroroccured(ErrorOccuredEventArgs e)
         {
             
-            // Each error uses one retry. At zero the error is passed on to listeners. Otherwise
-            // the handlers are removed from the old protocol object and a new download starts. The
-            // count is never restored, so the budget covers the part's whole life.
+            // Each error uses one retry. At zero or below the error is passed on to listeners.
+            // Otherwise the handlers are removed from the old protocol object and a new download
+            // starts. The count is never restored, so the budget covers the part's whole life.
             mTryCount --;
-            if (mTryCount == 0)
+            if (mTryCount <= 0)
             {
                 OnPartErrorOccured(e.Error);
             }
@@ -238,9 +242,9 @@ namespace MelteRel.Net
             CatulateUsedSeconds();
             if (mTotalSeconds != 0)
             {
-                // Bytes per second, e.g. 600000 bytes over 4 seconds gives 150000. It is skipped
-                // at zero seconds so the speed never becomes infinite.
-                mSpeed = (int)(mBytesDownloaded / mTotalSeconds);
+                // Bytes of this run per second, e.g. 600000 bytes over 4 seconds gives 150000. It
+                // is skipped at zero seconds so the speed never becomes infinite.
+                mSpeed = (int)((mBytesDownloaded - mStartBytes) / mTotalSeconds);
             }
             this.OnPartDataReceived(mBytesDownloaded);
         }
@@ -248,6 +252,7 @@ namespace MelteRel.Net
         {
             System.Diagnostics.Debug.WriteLine(string.Format("Part {0} 开始下载", mName));
             mStartTime = DateTime.Now;
+            mStartBytes = mBytesDownloaded;
             OnPartDownloadStart();
         }
         #endregion 

@@ -107,6 +107,9 @@ namespace MelteRel.Net
         if (mResponse == null)
           return DownloadResult.Error;
         Debug.WriteLine(filePart.Name + "已获取响应");
+        // A 200 reply carries the whole file, so the part is written again from its start.
+        if (mResponse.StatusCode == HttpStatusCode.OK)
+          filePart.BytesDownloaded = 0;
         filePart.AddConnectionMessage(MessageType.Response, mResponse.Headers);
       }
       catch (WebException e)
@@ -139,6 +142,9 @@ namespace MelteRel.Net
       }
       catch (Exception e)
       {
+        if (fs != null)
+          fs.Close();
+        Close();
         OnErrorOccured(e);
         return DownloadResult.Error;
       }
@@ -227,9 +233,9 @@ namespace MelteRel.Net
         mResponse = mRequest.GetResponse() as HttpWebResponse;
 
         fileSize = mResponse.ContentLength;
-        // A 200 reply also counts as resumable, so a server that ignores ranges is still split
-        // into parts.
-        resume = mResponse.StatusCode == HttpStatusCode.PartialContent || mResponse.StatusCode == HttpStatusCode.OK;
+        // Only a 206 reply counts as resumable; a server that ignores ranges answers 200 with the
+        // whole file, which is then fetched in one part.
+        resume = mResponse.StatusCode == HttpStatusCode.PartialContent;
 
         mInitialize = false;
 

@@ -147,6 +147,8 @@ namespace MelteRel.Net
                         System.Threading.Thread.Sleep(5000);
                         AnsySendDefaultMail(subject, body); 
                     }
+                    else
+                        TryTimes = 0;
                 }
             }
         }
@@ -155,8 +157,8 @@ namespace MelteRel.Net
         {
             if (mClient != null)
             {
-                // The client is cancelled and dropped only when no send is running; otherwise it
-                // is kept.
+                // The client is cancelled, disposed and dropped only when no send is running;
+                // otherwise it is kept.
                 if (!IsSending)
                 {
                     // Mono throws here when no asynchronous send is running; the .NET Framework
@@ -168,6 +170,7 @@ namespace MelteRel.Net
                     catch (InvalidOperationException)
                     {
                     }
+                    mClient.Dispose();
                     mClient = null;
                 }
             }

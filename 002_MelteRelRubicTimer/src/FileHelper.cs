@@ -7,7 +7,7 @@ namespace MelteRel.Rubic.Timer
     {
         /// <summary>
         /// Writes the document to a temporary file first, then copies it over the target and
-        /// deletes the temporary file.
+        /// deletes the temporary file, also when the copy fails.
         /// </summary>
         public static void SafeSaveFile(string fileName, XDocument doc)
         {
@@ -15,8 +15,14 @@ namespace MelteRel.Rubic.Timer
             
             doc.Save(tempFile);
             
-            File.Copy(tempFile, fileName, true);
-            File.Delete(tempFile);
+            try
+            {
+                File.Copy(tempFile, fileName, true);
+            }
+            finally
+            {
+                File.Delete(tempFile);
+            }
         }
     }
 }

@@ -28,8 +28,8 @@ namespace MelteRel.Rubic.Timer
         public void SaveToXmlNode(XmlElement node)
         {
             // Span is stored as raw ticks, for example 1.5 seconds becomes 15000000. HappenTime
-            // uses the default ToString format, which DateTime.Parse reads back.
-            node.SetAttribute("HappenTime", mHappenTime.ToString());
+            // uses the round-trip format, which DateTime.Parse reads back under any culture.
+            node.SetAttribute("HappenTime", mHappenTime.ToString("o"));
             node.SetAttribute("Span", mSpan.Ticks.ToString());
         }
         
@@ -84,8 +84,8 @@ namespace MelteRel.Rubic.Timer
         {
             get
             {
-                // The first read loads DefaultFile. Items added through Add before that read are
-                // cleared when the load runs.
+                // The first read loads DefaultFile. Clear, Add and Remove go through this read too,
+                // so they change the stored list and Save keeps the records already in the file.
                 if (!mIsLoaded) Load();
                 return mRecords;
             }
@@ -96,20 +96,20 @@ namespace MelteRel.Rubic.Timer
         
         public void Clear()
         {
-            mRecords.Clear();
+            Records.Clear();
             // Marks the list as changed so Save writes it.
             mIsDirty = true;
         }
         
         public void Add(RecordItem item)
         {
-            mRecords.Add(item);
+            Records.Add(item);
             mIsDirty = true;
         }
         
         public void Remove(RecordItem item)
         {
-            mRecords.Remove(item);
+            Records.Remove(item);
             mIsDirty = true;
         }
         
@@ -169,7 +169,7 @@ namespace MelteRel.Rubic.Timer
                                                          in mRecords
                                                          select new XElement("Record",
                                                                              new XAttribute("HappenTime",
-                                                                                            item.HappenTime.ToString()),
+                                                                                            item.HappenTime.ToString("o")),
                                                                              new XAttribute("Span",
                                                                                             item.Span.Ticks.ToString())
                                                                             )

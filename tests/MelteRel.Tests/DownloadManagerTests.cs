@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Xml;
 using MelteRel.Net;
 using Xunit;
 
@@ -63,6 +64,19 @@ namespace MelteRel.Tests
             loaded.StartTask(back);
             WaitFor(() => back.State == DownloadTaskState.DownloadFinished);
             Assert.Equal(data, File.ReadAllBytes(Path.Combine(Folder, "data.bin")));
+        }
+
+        [Fact]
+        public void TaskSavedBeforeItsFileNameIsWorkedOutLoadsBackWithIt()
+        {
+            DownloadTask task = new DownloadTask(new DownloadInfo("http://127.0.0.1/files/a.zip", Folder, "", 1, ""));
+            XmlElement node = new XmlDocument().CreateElement("DownloadTask");
+            task.SaveToXmlNode(node);
+            DownloadTask back = new DownloadTask();
+
+            back.LoadFromXmlNode(node);
+
+            Assert.Equal(Path.Combine(Folder, "a.zip"), back.DownloadInfo.LocalFileName);
         }
 
         [Fact]

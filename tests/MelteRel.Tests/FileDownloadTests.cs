@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using MelteRel.Net;
 using Xunit;
 
@@ -37,6 +38,20 @@ namespace MelteRel.Tests
             Assert.Equal(1f, task.FileDownloader.Percent);
             Assert.Contains(MessageType.Request, types);
             Assert.Contains(MessageType.Response, types);
+        }
+
+        [Fact]
+        public void SecondStartWhileStartingIsIgnored()
+        {
+            byte[] data = TestHttpServer.RandomBytes(1024 * 1024);
+            DownloadTask task = new DownloadTask(new DownloadInfo(mServer.Add("data.bin", data), Folder, "", 4, ""));
+
+            task.Start();
+            task.Start();
+
+            WaitFor(() => task.State == DownloadTaskState.DownloadFinished);
+            Assert.Equal(4, task.FileDownloader.Parts.Count);
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(Folder, "data.bin")));
         }
 
         [Fact]
@@ -86,9 +101,37 @@ namespace MelteRel.Tests
         }
 
         [Fact]
-        public void PartThatFailsForGoodEndsTheTaskInError()
+        public void ServerWithoutRangesGetsOnePartThatStopsAndStartsAgain()
         {
-            DownloadOption.Options.MaxRetryCount = 2;
+            byte[] data = TestHttpServer.RandomBytes(256 * 1024);
+            string url = mServer.Add("data.bin", data);
+            mServer.IgnoreRanges = true;
+            mServer.SendSlowly();
+            DownloadManager manager = new DownloadManager();
+            manager.AddNewTask(new DownloadInfo(url, Folder, "", 4, ""));
+            DownloadTask task = manager.Tasks[0];
+            int finished = 0;
+            task.FileDownloader.FileDownloadFinished += (sender, e) => Interlocked.Increment(ref finished);
+            WaitFor(() => task.FileDownloader.BytesDownloaded > 0);
+            manager.StopTask(task);
+            WaitFor(() => mServer.Busy == 0);
+            mServer.ChunkDelay = 0;
+
+            manager.StartTask(task);
+
+            WaitFor(() => finished > 0);
+            Thread.Sleep(200);
+            Assert.Equal(1, finished);
+            Assert.Single(task.FileDownloader.Parts);
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(Folder, "data.bin")));
+        }
+
+        [Theory]
+        [InlineData(2)]
+        [InlineData(0)]
+        public void PartThatFailsForGoodEndsTheTaskInError(int retries)
+        {
+            DownloadOption.Options.MaxRetryCount = retries;
             mServer.RefuseParts = true;
             DownloadManager manager = new DownloadManager();
             manager.AddNewTask(new DownloadInfo(mServer.Add("data.bin", TestHttpServer.RandomBytes(65536)), Folder, "", 2, ""));

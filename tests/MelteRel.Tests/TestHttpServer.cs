@@ -27,6 +27,10 @@ namespace MelteRel.Tests
         /// </summary>
         public volatile bool RefuseParts = false;
         /// <summary>
+        /// Answers every request with 200 and the whole file, as a server without range support.
+        /// </summary>
+        public volatile bool IgnoreRanges = false;
+        /// <summary>
         /// While reset, the answers to bounded ranges wait, so no part gets its response.
         /// </summary>
         public readonly ManualResetEvent PartGate = new ManualResetEvent(true);
@@ -112,7 +116,7 @@ namespace MelteRel.Tests
                 }
                 long from = 0, to = data.Length - 1;
                 string range = context.Request.Headers["Range"];
-                if (range != null)
+                if (range != null && !IgnoreRanges)
                 {
                     string[] ends = range.Substring("bytes=".Length).Split('-');
                     from = long.Parse(ends[0]);

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using System.Xml.Linq;
 using MelteRel.Rubic.Timer;
 using Xunit;
 
@@ -28,20 +29,21 @@ namespace MelteRel.Tests
         }
 
         [Fact]
-        public void RecordsSaveAndLoadBack()
+        public void NewRecordIsSavedWithTheStoredOnes()
         {
             RecordManager manager = RecordManager.Instance;
             manager.Save();
             Assert.False(File.Exists("Records.xml"));
+            File.WriteAllText("Records.xml", "<Records><Record HappenTime=\"2026-12-12T10:00:00\" Span=\"10000000\" /></Records>");
             DateTime time = new DateTime(2026, 12, 13, 18, 30, 5);
             TimeSpan span = TimeSpan.FromMilliseconds(15230);
 
             manager.Add(new RecordItem { HappenTime = time, Span = span });
             manager.Save();
 
-            RecordItem loaded = Assert.Single(manager.Records);
-            Assert.Equal(time, loaded.HappenTime);
-            Assert.Equal(span, loaded.Span);
+            Assert.Equal(new[] { new DateTime(2026, 12, 12, 10, 0, 0), time }, manager.Records.Select(record => record.HappenTime));
+            Assert.Equal(new[] { "10000000", span.Ticks.ToString() },
+                XDocument.Load("Records.xml").Root.Elements("Record").Select(record => record.Attribute("Span").Value));
         }
 
         [Fact]
