@@ -133,14 +133,14 @@ namespace MelteRel.Net
             string name = Path.GetFileNameWithoutExtension(fileName);
             string newFile = string.Format("{0}({1}){2}",
                 name, index, ext);
-            string distinceFileName = Path.Combine(mLocalPath, newFile);
-            while (File.Exists(distinceFileName))
+            string distinctFileName = Path.Combine(mLocalPath, newFile);
+            while (File.Exists(distinctFileName))
             {
                 index++;
                 newFile = string.Format("{0}({1}){2}", name, index, ext);
-                distinceFileName = Path.Combine(mLocalPath, newFile);
+                distinctFileName = Path.Combine(mLocalPath, newFile);
             }
-            return distinceFileName;
+            return distinctFileName;
         }
 
         public void SaveToXmlNode(XmlElement node)

@@ -12,7 +12,7 @@ namespace MelteRel.Net
     {
         static DownloadOption mOption;
 
-        int mMinSpliteSize = 2000;
+        int mMinSplitSize = 2000;
         int mMaxFileParts = 4;
         int mBufferSize = 65536;    
         int mMaxRunTaskCount = 4;
@@ -39,8 +39,8 @@ namespace MelteRel.Net
 
         public int MinSplitSize
         {
-            get { return mMinSpliteSize; }
-            set { mMinSpliteSize = value; }
+            get { return mMinSplitSize; }
+            set { mMinSplitSize = value; }
         }
         public int MaxFileParts
         {

@@ -41,21 +41,21 @@ namespace MelteRel.Net
     /// </summary>
     public class DataReceivedEventArgs : EventArgs
     {
-        long mReceivedDats;
+        long mReceivedDatas;
         /// <summary>
         /// FilePart passes the running total of bytes for the part here, not the size of the last
         /// block.
         /// </summary>
         public DataReceivedEventArgs(long receivedData)
         {
-            mReceivedDats = receivedData;
+            mReceivedDatas = receivedData;
         }
         /// <summary>
         /// 接收到的字节数.
         /// </summary>
         public long ReceivedDatas
         {
-            get { return mReceivedDats; }
+            get { return mReceivedDatas; }
         }
     }
 }

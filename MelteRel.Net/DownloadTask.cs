@@ -106,9 +106,9 @@ namespace MelteRel.Net
 
             // Replaces the downloader; handlers are attached only to the new one.
             mFileDownloader = new FileDownload(mDownloadInfo);
-            this.AttetchDownloaderEvents();
+            this.AttachDownloaderEvents();
         }
-        private void AttetchDownloaderEvents()
+        private void AttachDownloaderEvents()
         {
             if (mFileDownloader == null)
                 return;
@@ -185,7 +185,7 @@ namespace MelteRel.Net
 
             // Handlers are attached on every call, so loading the same task twice attaches them
             // twice.
-            this.AttetchDownloaderEvents();
+            this.AttachDownloaderEvents();
         }
         public void SetState(DownloadTaskState state)
         {

@@ -51,7 +51,7 @@ namespace MelteRel.Net
     private bool mSupportResume = false;
     private bool mFinished = false;
     private bool mStarted = false;
-    private bool mInitialing = false;
+    private bool mInitializing = false;
 
     private System.Threading.Timer mRetryTimer;
     private BackgroundWorker mBackDownloader = null;
@@ -201,10 +201,10 @@ namespace MelteRel.Net
     {
       // Before the first part has started, the clock has not been set and no time has passed.
       if (mStarted)
-        CatulateUsedSeconds();
+        CalculateUsedSeconds();
       // While the size probe is running there are no parts to stop yet, so the probe request
       // itself is aborted.
-      if (mInitialing)
+      if (mInitializing)
       {
         mProtocol.StopDownload();
       }
@@ -338,13 +338,13 @@ namespace MelteRel.Net
 
       try
       {
-        mInitialing = true;
+        mInitializing = true;
         // For any scheme other than "http" GetProtocol returns null, and the next call then throws
         // outside the WebException handler.
         mProtocol = ProtocolClient.GetProtocol(mDownloadInfo);
         mProtocol.GetFileDownloadInfo(this);
         mProtocol.Close();
-        mInitialing = false;
+        mInitializing = false;
       }
       catch (WebException ex)
       {
@@ -376,30 +376,30 @@ namespace MelteRel.Net
         if (mSupportResume)
         {
           {
-            long firstPartSize = 0;
             long remainderSize = 0;
+            long partSize = 0;
             if (mFileSize > DownloadOption.Options.MinSplitSize)
             {
               // Example: 1003 bytes in 4 chunks gives a remainder of 3 and chunks of 250; parts
               // start at 0, 250, 500, 750, and the last has size 253.
-              firstPartSize = mFileSize % mDownloadInfo.ChunkCount;
-              remainderSize = (mFileSize - firstPartSize) / mDownloadInfo.ChunkCount;
+              remainderSize = mFileSize % mDownloadInfo.ChunkCount;
+              partSize = (mFileSize - remainderSize) / mDownloadInfo.ChunkCount;
 
               CreateFileParts(mDownloadInfo.ChunkCount);
 
               for (int i = 0; i < mParts.Count; i++)
               {
                 mParts[i].DownloadInfo = mDownloadInfo;
-                mParts[i].DownloadOffset = i * remainderSize;
+                mParts[i].DownloadOffset = i * partSize;
                 if (i == mDownloadInfo.ChunkCount - 1)
                 {
-                  mParts[i].PartSize = remainderSize + firstPartSize;
+                  mParts[i].PartSize = partSize + remainderSize;
                 }
                 else
                 {
                   // PartSize is used as an inclusive end offset, so size minus one keeps
                   // neighbouring ranges from overlapping.
-                  mParts[i].PartSize = remainderSize - 1;
+                  mParts[i].PartSize = partSize - 1;
                 }
               }
             }
@@ -462,8 +462,8 @@ namespace MelteRel.Net
         }
         mBytesDownloaded = bytesDownloaded;
 
-        CatulateUsedSeconds();
-        CaculateSpeed();
+        CalculateUsedSeconds();
+        CalculateSpeed();
 
         if (mFileSize != 0)
           mPercent = (float)mBytesDownloaded / (float)mFileSize;
@@ -485,8 +485,8 @@ namespace MelteRel.Net
           return;
       }
 
-      CatulateUsedSeconds();
-      CaculateSpeed();
+      CalculateUsedSeconds();
+      CalculateSpeed();
 
       Debug.WriteLine("总共使用的秒数　" + mTotalSeconds);
       Debug.WriteLine("Speed : " + mSpeed);
@@ -594,7 +594,7 @@ namespace MelteRel.Net
     /// <summary>
     /// 计算总共下载所耗的时间，单位秒
     /// </summary>
-    private void CatulateUsedSeconds()
+    private void CalculateUsedSeconds()
     {
       // Time is added in slices and the start is moved forward, so calling this repeatedly never
       // counts the same interval twice.
@@ -606,7 +606,7 @@ namespace MelteRel.Net
     /// <summary>
     /// 计算下载速度　字节/秒
     /// </summary>
-    private void CaculateSpeed()
+    private void CalculateSpeed()
     {
       // Example: 500000 bytes over 4 seconds gives a speed of 125000 bytes per second.
       if (mTotalSeconds != 0)

@@ -156,7 +156,7 @@ namespace MelteRel.Net
             // 添加必要的事件.
             mProtocol.DownloadStart += new EventHandler(ProtocolDownloadStart);
             mProtocol.DataReceived += new DownloadDataReceivedEventHandler(ProtocolDataReceived);
-            mProtocol.ErrorOccured += new ErrorOccuredEventHander(ProtocolErroroccured);
+            mProtocol.ErrorOccured += new ErrorOccuredEventHander(ProtocolErrorOccured);
 
             //启动异步下载
             mProtocol.BeginDownload(this, new AsyncCallback(DownloadFinished));
@@ -207,7 +207,7 @@ namespace MelteRel.Net
         /// 协议对象发生错误时的回叫函数.
         /// </summary>
         /// <param name="e">错误的参数.</param>
-        private void ProtocolErroroccured(ErrorOccuredEventArgs e)
+        private void ProtocolErrorOccured(ErrorOccuredEventArgs e)
         {
             
             // Each error uses one retry. At zero or below the error is passed on to listeners.
@@ -224,7 +224,7 @@ namespace MelteRel.Net
                 // compares target and method.
                 mProtocol.DownloadStart -= new EventHandler(ProtocolDownloadStart);
                 mProtocol.DataReceived -= new DownloadDataReceivedEventHandler(ProtocolDataReceived);
-                mProtocol.ErrorOccured -= new ErrorOccuredEventHander(ProtocolErroroccured);
+                mProtocol.ErrorOccured -= new ErrorOccuredEventHander(ProtocolErrorOccured);
                 this.AsyncDownload();
             }
 
@@ -239,7 +239,7 @@ namespace MelteRel.Net
             // The event value is added here as an increment, while the event raised below carries
             // the running total.
             mBytesDownloaded += e.ReceivedDatas;
-            CatulateUsedSeconds();
+            CalculateUsedSeconds();
             if (mTotalSeconds != 0)
             {
                 // Bytes of this run per second, e.g. 600000 bytes over 4 seconds gives 150000. It
@@ -322,7 +322,7 @@ namespace MelteRel.Net
             return fs;
         }
 
-        private void CatulateUsedSeconds()
+        private void CalculateUsedSeconds()
         {
             // While stopped, the elapsed time is frozen so the pause does not lower the speed.
             if (mDownloadCommand != FileDownloadCommands.Stop)
