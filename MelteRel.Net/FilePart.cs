@@ -277,7 +277,6 @@ namespace MelteRel.Net
                         mFinished = false;
                         break;
                     case DownloadResult.Finished:
-                        long downLize = mDownloadOffset + mBytesDownloaded;
                         mFinished = true;
                         OnPartDownloadFinished();
                         break;
@@ -315,11 +314,8 @@ namespace MelteRel.Net
         /// </summary>
         public FileStream GetFileStream()
         {
-            FileStream fs = null;
-            string fileName = mDownloadInfo.LocalFileName;
-            fs = new FileStream(fileName, FileMode.OpenOrCreate, 
+            return new FileStream(mDownloadInfo.LocalFileName, FileMode.OpenOrCreate, 
                 FileAccess.Write, FileShare.Write);
-            return fs;
         }
 
         private void CalculateUsedSeconds()

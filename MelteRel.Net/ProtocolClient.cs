@@ -76,9 +76,7 @@ namespace MelteRel.Net
     /// <returns></returns>
     protected WebRequest CreateRequest(Uri uri)
     {
-      WebRequest request = HttpWebRequest.Create(uri);
-
-      return request;
+      return HttpWebRequest.Create(uri);
     }
 
     /// <summary>
