@@ -1,22 +1,22 @@
 namespace MelteRel.Net
 {
     /// <summary>
-    /// A set of valid traffic commands for a file download service.
+    /// Commands given to a download, its parts and their protocol clients.
     /// </summary>
     public enum FileDownloadCommands
     {
         /// <summary>
-        /// The socket has no message about the desired action to take.
+        /// No command has been given yet.
         /// </summary>
         Empty,
 
         /// <summary>
-        /// A start downloading command.
+        /// Start downloading.
         /// </summary>
         Start,
 
         /// <summary>
-        /// A stop downloading command.
+        /// Stop downloading.
         /// </summary>
         Stop
     }

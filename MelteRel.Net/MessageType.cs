@@ -3,27 +3,27 @@ using System.Linq;
 namespace MelteRel.Net
 {
     /// <summary>
-    /// A list of valid socket message types recognized by the server / client.
+    /// The kinds of ConnectMessage logged while a file is probed and downloaded.
     /// </summary>
     public enum MessageType
     {
         /// <summary>
-        /// This is a connection request from one or more parties.
+        /// A header sent with a request.
         /// </summary>
         Request,
 
         /// <summary>
-        /// This is a response from either the client or server to a connection request.
+        /// A header received with a response.
         /// </summary>
         Response,
 
         /// <summary>
-        /// This is information regarding a message to or from the client / server.
+        /// Other information.
         /// </summary>
         Info,
 
         /// <summary>
-        /// This is a message bearing invalid information to/from the client / server.
+        /// An error, such as a timed-out probe.
         /// </summary>
         Error
     }

@@ -1,8 +1,8 @@
 namespace MelteRel.Net
 {
     /// <summary>
-    /// Supplies a function to execute during downloading in order to track event results.
+    /// Downloads one part; ProtocolClient.BeginDownload runs it on a thread-pool thread.
     /// </summary>
-    /// <param name="part"> The file part that was received.</param>
+    /// <param name="part">The file part to download.</param>
     public delegate DownloadResult ProtocolDownloadCallback(FilePart part);
 }
